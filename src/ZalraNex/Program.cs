@@ -1,0 +1,20 @@
+using System;
+
+namespace ZalraNex;
+
+static class Program
+{
+    public static string[] Args { get; private set; } = Array.Empty<string>();
+
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        Args = args;
+        Avalonia.ClassicDesktopStyleApplicationLifetimeExtensions.StartWithClassicDesktopLifetime(BuildAvaloniaApp(), args);
+    }
+
+    public static Avalonia.AppBuilder BuildAvaloniaApp()
+        => Avalonia.AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .WithInterFont();
+}
