@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         videoList.Background = Brushes.Transparent;
         videoList.SelectionMode = SelectionMode.Multiple;
         ScrollViewer.SetHorizontalScrollBarVisibility(videoList, ScrollBarVisibility.Disabled);
-        videoList.ItemTemplate = new FuncDataTemplate<VideoItem>((_, _) => BuildTree(serviceProvider) as Control);
+        videoList.ItemTemplate = new FuncDataTemplate<VideoItem>((_, _) => window.BuildTree());
 
         // Settings side
         var settingsCard = new Border();
@@ -311,8 +311,8 @@ public partial class MainWindow : Window
         bitrateFrame.CornerRadius = new CornerRadius(10);
         bitrateFrame.Padding = new Thickness(4);
         var bitrateGrid = new UniformGrid { Columns = 4 };
-        bitrateFrame.Child = bitrateGrid;
         Named(bitrateGrid, "BitrateGrid");
+        bitrateFrame.Child = bitrateGrid;
         foreach (var bitrate in new[] { "2500", "3500", "4500", "5500" })
         {
             bitrateGrid.Children.Add(new ToggleButton
@@ -375,8 +375,8 @@ public partial class MainWindow : Window
         resolutionFrame.CornerRadius = new CornerRadius(10);
         resolutionFrame.Padding = new Thickness(4);
         var resolutionGrid = new UniformGrid { Columns = 2 };
-        resolutionFrame.Child = resolutionGrid;
         Named(resolutionGrid, "ResGrid");
+        resolutionFrame.Child = resolutionGrid;
         foreach (var (tag, label, detail) in new[] { ("720", "720p", "HD"), ("1080", "1080p", "Full HD") })
         {
             var option = new ToggleButton { Classes = { "seg" }, Tag = tag };
