@@ -27,7 +27,7 @@ public class WindowTests
         box.Clip("pasta/sub/b.mkv");
         box.Write("pasta/notas.txt", "não é vídeo");
 
-        var w = box.Open(Path.Combine(box.Root, "pasta"), a);
+        var w = box.Open(Path.Combine(box.Root, "pasta"), a, a);
 
         Assert.Equal(["a.mp4", "b.mkv"], Rows(w).Select(r => r.Name).Order());
         Assert.Equal(0, w.Get<ListBox>("VideoList").SelectedIndex);
@@ -240,6 +240,7 @@ public class WindowTests
         w.Get<Button>("CancelButton").Press();
         await Ui.Until(() => w.Text("StatusText") == "Conversão cancelada.");
         Assert.Equal("Cancelado", Rows(w)[0].Status);
+        await Ui.Until(() => System.Diagnostics.Process.GetProcessesByName("ffmpeg").Length == 0, 5);
         Assert.Empty(Directory.GetFiles(box.Out));
         w.Close();
     }
