@@ -14,7 +14,8 @@ public class EngineTests
 
         var rotated = Path.Combine(box.Root, "rot.mp4");
         Sandbox.Ffmpeg("-i", clip, "-c", "copy", "-metadata:s:v:0", "rotate=90", rotated);
-        Assert.Equal((240, 320), await Engine.ProbeAsync(rotated) is var r ? (r.Width, r.Height) : default);
+        var turned = await Engine.ProbeAsync(rotated);
+        Assert.Equal((240, 320), (turned.Width, turned.Height));
 
         Assert.False((await Engine.ProbeAsync(box.Clip("mudo.mp4", audio: false))).HasAudio);
 
@@ -31,11 +32,11 @@ public class EngineTests
         Sandbox.Ffmpeg("-f", "lavfi", "-i", "testsrc2=s=320x240:r=25:d=1,noise=alls=80:allf=t+u",
             "-f", "lavfi", "-i", "color=gray:s=320x240:r=25:d=2", "-filter_complex", "[0:v][1:v]concat=n=2[v]",
             "-map", "[v]", "-c:v", "libx264", "-crf", "20", "-pix_fmt", "yuv420p", path);
-        var info = await Engine.ProbeAsync(path);
+        var bySize = new FileInfo(path).Length * 8 / 1000.0 / (await Engine.ProbeAsync(path)).Duration;
 
         var (avg, peak) = Engine.MeasureMp4(path);
 
-        Assert.InRange(avg, new FileInfo(path).Length * 8 / 1000.0 / info.Duration * 0.9, new FileInfo(path).Length * 8 / 1000.0 / info.Duration);
+        Assert.InRange(avg, bySize * 0.9, bySize);
         Assert.InRange(peak, avg * 2.5, avg * 3);
     }
 
