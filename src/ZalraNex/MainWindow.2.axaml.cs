@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             IEnumerable<string> files;
             if (Directory.Exists(path))
             {
-                files = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories);
+                files = Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
             }
             else if (File.Exists(path))
             {

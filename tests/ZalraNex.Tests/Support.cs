@@ -89,5 +89,16 @@ static class Ui
         }
     }
 
+    [System.Runtime.InteropServices.DllImport("libc")]
+    static extern uint setfsuid(uint uid);
+
+    /// <summary>Roda com as permissões de disco do usuário nobody, nesta thread (como root, toda pasta se lê).</summary>
+    public static void AsOrdinaryUser(Action action)
+    {
+        var before = setfsuid(65534);
+        try { action(); }
+        finally { setfsuid(before); }
+    }
+
     public static Task EncoderFound(this MainWindow w) => Until(() => w.Text("EncoderText") != "Detectando GPU...");
 }

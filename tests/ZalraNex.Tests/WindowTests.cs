@@ -70,10 +70,12 @@ public class WindowTests
         var box = new Sandbox();
         var w = box.Open();
         var zone = w.Get<Panel>("DropZone");
-        void Drop(string file)
+        void Drop(string path)
         {
             var data = new DataObject();
-            data.Set(DataFormats.Files, new[] { w.StorageProvider.TryGetFileFromPathAsync(new Uri(file)).Result! });
+            data.Set(DataFormats.Files, new[] { Directory.Exists(path)
+                ? w.StorageProvider.TryGetFolderFromPathAsync(new Uri(path)).Result!
+                : (Avalonia.Platform.Storage.IStorageItem)w.StorageProvider.TryGetFileFromPathAsync(new Uri(path)).Result! });
             zone.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, zone, default, KeyModifiers.None));
         }
 
@@ -86,6 +88,15 @@ public class WindowTests
         w.Get<Button>("CancelButton").Press();
         await Ui.Until(() => w.Get<Button>("ConvertButton").IsEnabled);
         Assert.Single(Rows(w));
+
+        // uma pasta com uma subpasta que o usuário não pode ler: os vídeos do resto entram
+        var folder = Path.GetDirectoryName(box.Clip("pasta/b.mp4"))!;
+        box.Clip("pasta/fechada/c.mp4");
+        File.SetUnixFileMode(Path.Combine(folder, "fechada"), UnixFileMode.None);
+        foreach (var dir in new[] { box.Root, folder })
+            File.SetUnixFileMode(dir, (UnixFileMode)0b111_101_101);
+        Ui.AsOrdinaryUser(() => Drop(folder));
+        Assert.Equal(["a.mp4", "b.mp4"], Rows(w).Select(r => r.Name));
         w.Close();
     }
 
