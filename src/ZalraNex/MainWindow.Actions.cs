@@ -156,7 +156,7 @@ public partial class MainWindow : Window
 
         if (item.Error != null)
         {
-            StatusText.Text = "Erro em " + item.Name + ": " + FirstLine(item.Error);
+            StatusText.Text = "Erro em " + item.Name + ": " + LastLine(item.Error);
         }
     }
 
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static string FirstLine(string s)
+    private static string LastLine(string s)
     {
         return s.Split('\n', StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.Trim() ?? s;
     }

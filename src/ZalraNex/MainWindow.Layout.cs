@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         videoList.Background = Brushes.Transparent;
         videoList.SelectionMode = SelectionMode.Multiple;
         ScrollViewer.SetHorizontalScrollBarVisibility(videoList, ScrollBarVisibility.Disabled);
-        videoList.ItemTemplate = new FuncDataTemplate<VideoItem>((_, _) => window.BuildTree());
+        videoList.ItemTemplate = new FuncDataTemplate<VideoItem>((_, _) => window.BuildVideoRow());
 
         // Settings side
         var settingsCard = new Border();
@@ -293,16 +293,16 @@ public partial class MainWindow : Window
         BindResource(settingsCard, Border.BorderBrushProperty, "LineBrush");
         settingsCard.BorderThickness = new Thickness(1, 1, 0, 0);
 
-        var settings = new Grid
+        var settingsGrid = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,*"),
             Margin = new Thickness(22, 18, 22, 16)
         };
-        settingsCard.Child = settings;
+        settingsCard.Child = settingsGrid;
 
         // Bitrate
         var bitrateSection = new StackPanel { Spacing = 8 };
-        settings.Children.Add(bitrateSection);
+        settingsGrid.Children.Add(bitrateSection);
         bitrateSection.Children.Add(new TextBlock { Classes = { "label" }, Text = "BITRATE MÁXIMO (KBPS)" });
 
         var bitrateFrame = new Border();
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 18, 0, 0)
         };
         Grid.SetRow(resolutionSection, 1);
-        settings.Children.Add(resolutionSection);
+        settingsGrid.Children.Add(resolutionSection);
 
         var resolutionHeader = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         resolutionSection.Children.Add(resolutionHeader);
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
         // Watermark
         var watermarkSection = new DockPanel { Margin = new Thickness(0, 18, 0, 0) };
         Grid.SetRow(watermarkSection, 2);
-        settings.Children.Add(watermarkSection);
+        settingsGrid.Children.Add(watermarkSection);
 
         var watermarkHeader = new Grid
         {

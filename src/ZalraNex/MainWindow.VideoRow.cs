@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private Control BuildTree()
+    private Control BuildVideoRow()
     {
         var row = new Grid
         {
