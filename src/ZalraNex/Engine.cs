@@ -235,7 +235,7 @@ public static partial class Engine
             var over = Math.Max(avg, peak);
             if (over <= o.MaxKbps) return (avg, peak, current);
             status.Report($"Acima do limite ({over:0} kbps), ajustando...");
-            var next = (int)(vk * (o.MaxKbps - AudioKbps) / Math.Max(1, over - 128) * 0.97);
+            var next = (int)(vk * (o.MaxKbps - AudioKbps) / Math.Max(1, over - AudioKbps) * 0.97);
             if (current.IsGpu && ++gpuTries < 3 && over < o.MaxKbps * 2) vk = next; // ajusta ainda na GPU
             else if (current.IsGpu) { current = Cpu; vk = budget; }
             else vk = next;

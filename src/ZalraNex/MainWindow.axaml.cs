@@ -166,7 +166,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        BitrateInfo.Text = $"Máx. {settings.MaxKbps} no total · vídeo {Engine.VideoKbps(settings.MaxKbps)} + áudio {128}";
+        BitrateInfo.Text = $"Máx. {settings.MaxKbps} no total · vídeo {Engine.VideoKbps(settings.MaxKbps)} + áudio {Engine.AudioKbps}";
         ToolTip.SetTip(BitrateInfo, $"O arquivo convertido nunca passa de {settings.MaxKbps} kbps, nem em um único segundo.");
     }
 
