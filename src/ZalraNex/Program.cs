@@ -11,7 +11,7 @@ static class Program
     public static void Main(string[] args)
     {
         Args = args;
-        Avalonia.ClassicDesktopStyleApplicationLifetimeExtensions.StartWithClassicDesktopLifetime(BuildAvaloniaApp(), args);
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
     public static Avalonia.AppBuilder BuildAvaloniaApp()
