@@ -404,8 +404,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var paths = e.Data.GetFiles()?.Select(f => f.TryGetLocalPath()).OfType<string>() ?? Array.Empty<string>();
-        AddPaths(paths);
+        AddPaths(e.Data.GetFiles()?.Select(f => f.TryGetLocalPath()).OfType<string>() ?? Array.Empty<string>());
     }
 
     private async void OnAddClick(object? sender, RoutedEventArgs e)

@@ -17,7 +17,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Metadata;
-using Key = Avalonia.Input.Key;
 
 namespace ZalraNex;
 
